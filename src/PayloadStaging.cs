@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
+using zenveza.softwarecenter.install_worker;
 
 /// <summary>
 /// Verifies, stages and silently runs a signed installer. Every check works on one open handle, so

@@ -392,7 +392,7 @@ namespace zenveza.softwarecenter.install_worker
         /// to the identity, the pipe name, and the caller and payload trust rules.</summary>
         public static void Apply()
         {
-            var payloadBase64 = "";
+            var payloadBase64 = GeneratedWorkerConfig.Base64;
 
             Dictionary<string, object> config;
             try
