@@ -1,18 +1,27 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
+using zenveza.softwarecenter.install_worker;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace InstallWorker.Tests
 {
-    /// Starts the real worker, `mono <worker output>/InstallWorker.exe ARGS`, as its host does.
+    /// Starts the real worker, `mono <worker output>/InstallWorker.exe ARGS`, as its host does,
+    /// and the host client of stubs/host against it.
     static class Worker
     {
         public static readonly string Root = FindRoot();
-        public static readonly string Exe = Path.Combine(Root, "src", "bin",
-            new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "InstallWorker.exe");
+        static readonly string Config = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+        public static readonly string Exe = Path.Combine(Root, "src", "bin", Config, "net48", "InstallWorker.exe");
+        public static readonly string HostExe = Path.Combine(Root, "stubs", "host", "bin", Config, "net48", "HostClient.exe");
+
+        static Worker() { WorkerConfig.Apply(); }   // the pipe name and publishers, as the worker decodes them
 
         static string FindRoot()
         {
@@ -21,26 +30,75 @@ namespace InstallWorker.Tests
             return dir.FullName;
         }
 
-        public static Process Start(string args)
+        public static Process Start(string file, string args, IDictionary<string, string> env = null)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + args)
+            var psi = new ProcessStartInfo(file, args)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardInput = true,
             };
+            if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             return Process.Start(psi);
         }
 
         /// Runs the worker to its end; returns its exit code and standard output.
-        public static int Run(string args, out string output)
+        public static int Run(string args, out string output, IDictionary<string, string> env = null)
         {
-            using (var p = Start(args))
+            using (var p = Start("mono", "\"" + Exe + "\" " + args, env))
             {
                 output = p.StandardOutput.ReadToEnd();
                 Assert.True(p.WaitForExit(30000), "worker did not exit: " + args);
                 return p.ExitCode;
             }
         }
+
+        /// Sends the requests through the host client, optionally under another uid, and
+        /// returns every line the worker answered.
+        public static string[] Send(string hostExe, params string[] requests) { return Send(hostExe, null, requests); }
+
+        public static string[] Send(string hostExe, string asUid, params string[] requests)
+        {
+            string args = "\"" + hostExe + "\" " + WorkerConfig.PipeName;
+            using (var p = asUid == null ? Start("mono", args)
+                : Start("setpriv", "--reuid=" + asUid + " --regid=" + asUid + " --clear-groups mono " + args))
+            {
+                foreach (string r in requests) p.StandardInput.WriteLine(r);
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000), "host client did not exit");
+                return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            }
+        }
+
+        public static bool IsRunning(int pid) { return Directory.Exists("/proc/" + pid); }
+    }
+
+    /// A worker started with `--elevate` for a parent the test owns; disposing it ends the
+    /// parent and waits for the elevated worker to follow.
+    sealed class ElevatedWorker : IDisposable
+    {
+        public readonly Process Parent = Process.Start("sleep", "600");
+        public readonly int Pid;
+        public readonly string Output;
+
+        public ElevatedWorker(IDictionary<string, string> env = null)
+        {
+            string output;
+            Assert.Equal(0, Worker.Run("--elevate --parent-pid " + Parent.Id, out output, env));
+            Output = output;
+            Pid = int.Parse(Regex.Match(output, @"elevated worker started, pid (\d+)").Groups[1].Value);
+        }
+
+        /// Ends the parent; true once the elevated worker has exited too.
+        public bool EndParent()
+        {
+            if (!Parent.HasExited) Parent.Kill();
+            Parent.WaitForExit();
+            for (int i = 0; i < 200 && Worker.IsRunning(Pid); i++) Thread.Sleep(100);
+            return !Worker.IsRunning(Pid);
+        }
+
+        public void Dispose() { EndParent(); }
     }
 }
