@@ -615,3 +615,220 @@ BOOL SetFilePointerEx(HANDLE h, int64_t distance, int64_t *newPointer, DWORD met
     if (newPointer) *newPointer = at;
     return 1;
 }
+
+/* ---- Authenticode: WinVerifyTrust hands the check on to osslsigncode ---- */
+
+typedef struct { DWORD cbStruct; const WCHAR *path; HANDLE hFile; void *knownSubject; } WINTRUST_FILE_INFO;
+typedef struct {
+    DWORD cbStruct;
+    void *policyCallbackData, *sipClientData;
+    DWORD uiChoice, revocationChecks, unionChoice;
+    WINTRUST_FILE_INFO *file;
+    DWORD stateAction;
+    void *stateData;
+    WCHAR *urlReference;
+    DWORD provFlags, uiContext;
+    void *signatureSettings;
+} WINTRUST_DATA;
+
+typedef struct { DWORD cbStruct; void *pCert; } CRYPT_PROVIDER_CERT;
+typedef struct { char cn[512], subject[1024]; } CERT_NAMES;   /* what pCert stands for */
+/* hWVTStateData: the provider data, its one signer and that signer's leaf certificate */
+typedef struct { CRYPT_PROVIDER_CERT cert; CERT_NAMES names; } TRUST_STATE;
+
+#define TRUST_E_NOSIGNATURE 0x800B0100
+#define TRUST_E_BAD_DIGEST 0x80096010
+#define CERT_E_UNTRUSTEDROOT 0x800B0109
+#define TRUST_E_PROVIDER_UNKNOWN 0x800B0001
+
+/* Runs argv with its standard output and error read into out; returns its exit status. */
+static int run_capture(char *const argv[], char *out, size_t cap)
+{
+    int p[2];
+    if (pipe2(p, O_CLOEXEC) < 0) return -1;
+    pid_t pid = fork();
+    if (pid == 0) {
+        int null = open("/dev/null", O_RDONLY);
+        dup2(null, 0); dup2(p[1], 1); dup2(p[1], 2);
+        execvp(argv[0], argv);
+        _exit(127);
+    }
+    close(p[1]);
+    size_t n = 0;
+    ssize_t r;
+    while ((r = read(p[0], out + n, cap - 1 - n)) != 0) {
+        if (r < 0 && errno == EINTR) continue;
+        if (r < 0) break;
+        n += r;
+        if (n == cap - 1) { char sink[4096]; while (read(p[0], sink, sizeof sink) > 0) {} break; }
+    }
+    out[n] = 0;
+    close(p[0]);
+    int status = -1;
+    if (pid < 0) return -1;
+    while (waitpid(pid, &status, 0) < 0 && errno == EINTR) {}
+    return WIFEXITED(status) ? WEXITSTATUS(status) : -1;
+}
+
+/* The leaf signer's names from osslsigncode's "Subject: /CN=.../O=..." line. */
+static void signer_names(const char *out, CERT_NAMES *names)
+{
+    const char *s = strstr(out, "Signer's certificate:");
+    s = s ? strstr(s, "Subject: ") : NULL;
+    names->cn[0] = names->subject[0] = 0;
+    if (!s) return;
+    s += 9;
+    size_t len = strcspn(s, "\r\n"), o = 0;
+    for (size_t i = *s == '/' ? 1 : 0; i < len && o + 3 < sizeof names->subject; i++) {
+        if (s[i] == '/') { names->subject[o++] = ','; names->subject[o++] = ' '; }
+        else names->subject[o++] = s[i];
+    }
+    names->subject[o] = 0;
+    for (const char *cn = s; (cn = strstr(cn, "CN=")) && cn < s + len; cn += 3)
+        if (cn == s || cn[-1] == '/') {
+            size_t n = strcspn(cn + 3, "/\r\n");
+            snprintf(names->cn, sizeof names->cn, "%.*s", (int)n, cn + 3);
+            break;
+        }
+}
+
+int WinVerifyTrust(HANDLE hwnd, const void *action, WINTRUST_DATA *data)
+{
+    if (data->stateAction == 2) {   /* WTD_STATEACTION_CLOSE */
+        free(data->stateData);
+        data->stateData = NULL;
+        return 0;
+    }
+    if (data->unionChoice != 1 || !data->file) return TRUST_E_PROVIDER_UNKNOWN;   /* WTD_CHOICE_FILE only */
+    char path[PATH_MAX], *out = malloc(65536);
+    const char *ca = getenv("WINTRUST_CA_FILE");
+    if (data->file->hFile && data->file->hFile != INVALID_HANDLE)
+        snprintf(path, sizeof path, "/proc/%d/fd/%d", getpid(), FD(data->file->hFile));
+    else {
+        char *p = unix_path(data->file->path);
+        snprintf(path, sizeof path, "%s", p);
+        free(p);
+    }
+    char *argv[] = { "osslsigncode", "verify", "-CAfile",
+                     (char *)(ca && *ca ? ca : "/etc/ssl/certs/ca-certificates.crt"), "-in", path, NULL };
+    int status = run_capture(argv, out, 65536), result = 0;
+    if (strstr(out, "No signature found")) result = TRUST_E_NOSIGNATURE;
+    else if (strstr(out, "MISMATCH")) result = TRUST_E_BAD_DIGEST;
+    else if (status != 0 || !strstr(out, "Signature verification: ok")) result = CERT_E_UNTRUSTEDROOT;
+    if (result == 0 && data->stateAction == 1) {   /* WTD_STATEACTION_VERIFY: keep the signer */
+        TRUST_STATE *state = calloc(1, sizeof *state);
+        signer_names(out, &state->names);
+        state->cert.cbStruct = sizeof state->cert;
+        state->cert.pCert = &state->names;
+        data->stateData = state;
+    }
+    free(out);
+    return result;
+}
+
+void *WTHelperProvDataFromStateData(void *state) { return state; }
+
+void *WTHelperGetProvSignerFromChain(void *provData, DWORD signer, BOOL counterSigner, DWORD counter)
+{
+    return provData && signer == 0 && !counterSigner ? provData : NULL;
+}
+
+CRYPT_PROVIDER_CERT *WTHelperGetProvCertFromChain(void *signer, DWORD cert)
+{
+    return signer && cert == 0 ? &((TRUST_STATE *)signer)->cert : NULL;
+}
+
+/* CERT_NAME_SIMPLE_DISPLAY_TYPE (4): the subject's CN; CERT_NAME_RDN_TYPE (2): the whole
+ * subject. Returns the length with the terminator, and asks only for it with no buffer. */
+DWORD CertGetNameStringW(const CERT_NAMES *cert, DWORD type, DWORD flags, void *para, WCHAR *name, DWORD cch)
+{
+    const char *s = type == 4 ? cert->cn : type == 2 ? cert->subject : "";
+    DWORD len = (DWORD)utf16(s, NULL, 0) + 1;
+    if (!name || cch == 0) return len;
+    utf16(s, name, cch);
+    return len <= cch ? len : cch;
+}
+
+/* ---- file versions: the RT_VERSION resource of a PE file ---- */
+
+static uint32_t u16at(const unsigned char *p) { return p[0] | p[1] << 8; }
+static uint32_t u32at(const unsigned char *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }
+
+/* Reads the first RT_VERSION resource of the file into a new buffer. */
+static unsigned char *version_resource(const WCHAR *name, DWORD *size)
+{
+    char *path = unix_path(name);
+    FILE *f = fopen(path, "rbe");
+    free(path);
+    if (!f) return NULL;
+    unsigned char *pe = NULL, *res = NULL;
+    long n = fseek(f, 0, SEEK_END) == 0 ? ftell(f) : -1;
+    if (n > 64 && n < (1L << 30) && (pe = malloc(n)) && fseek(f, 0, SEEK_SET) == 0 && fread(pe, 1, n, f) == (size_t)n) {
+#define IN(off, len) ((uint64_t)(off) + (len) <= (uint64_t)n)
+        uint64_t hdr = u32at(pe + 0x3C), root = 0, dir, opt = hdr + 24;
+        uint32_t sections = 0, rsrc = 0, dataRva = 0, dataSize = 0;
+        if (IN(hdr, 24) && memcmp(pe + hdr, "PE\0\0", 4) == 0) {
+            uint64_t dirs = opt + (u16at(pe + opt) == 0x20B ? 112 : 96), table = opt + u16at(pe + hdr + 20);
+            sections = u16at(pe + hdr + 6);
+            if (IN(dirs, 24)) rsrc = u32at(pe + dirs + 16);   /* data directory 2: resources */
+            for (uint32_t i = 0; rsrc && i < sections && IN(table + i * 40, 40); i++) {
+                const unsigned char *s = pe + table + i * 40;
+                uint32_t va = u32at(s + 12), span = u32at(s + 8) > u32at(s + 16) ? u32at(s + 8) : u32at(s + 16);
+                if (rsrc >= va && rsrc < va + span) root = u32at(s + 20) + (uint64_t)(rsrc - va);
+            }
+        }
+        /* the type 16 (RT_VERSION) entry, then the first name, then the first language */
+        dir = root;
+        for (int level = 0; dir && level < 3; level++) {
+            uint32_t count = IN(dir, 16) ? u16at(pe + dir + 12) + u16at(pe + dir + 14) : 0, next = 0, i;
+            for (i = 0; i < count && IN(dir + 16 + i * 8, 8); i++)
+                if (level > 0 || u32at(pe + dir + 16 + i * 8) == 16) { next = u32at(pe + dir + 20 + i * 8); break; }
+            if (i == count) break;
+            if (level < 2) dir = next & 0x80000000 ? root + (next & 0x7FFFFFFF) : 0;
+            else if (!(next & 0x80000000) && IN(root + next, 8)) {
+                dataRva = u32at(pe + root + next);
+                dataSize = u32at(pe + root + next + 4);
+            }
+        }
+        uint64_t data = root + (uint64_t)(dataRva - rsrc);
+        if (dataRva >= rsrc && dataSize && IN(data, dataSize) && (res = malloc(dataSize))) {
+            memcpy(res, pe + data, dataSize);
+            *size = dataSize;
+        }
+#undef IN
+    }
+    free(pe);
+    fclose(f);
+    return res;
+}
+
+DWORD GetFileVersionInfoSizeW(const WCHAR *path, DWORD *handle)
+{
+    DWORD size = 0;
+    unsigned char *res = version_resource(path, &size);
+    if (handle) *handle = 0;
+    if (!res) { fail(1813); return 0; }   /* ERROR_RESOURCE_TYPE_NOT_FOUND */
+    free(res);
+    return size;
+}
+
+BOOL GetFileVersionInfoW(const WCHAR *path, DWORD handle, DWORD len, void *data)
+{
+    DWORD size = 0;
+    unsigned char *res = version_resource(path, &size);
+    if (!res) return fail(1813);
+    memcpy(data, res, size < len ? size : len);
+    free(res);
+    return 1;
+}
+
+/* "\" answers the VS_FIXEDFILEINFO, found by its signature 0xFEEF04BD. */
+BOOL VerQueryValueW(const void *block, const WCHAR *sub, void **value, DWORD *len)
+{
+    const unsigned char *b = block;
+    uint32_t total = u16at(b);
+    if (sub[0] != '\\' || sub[1] != 0) return fail(1813);
+    for (uint32_t i = 4; i + 52 <= total; i += 4)
+        if (u32at(b + i) == 0xFEEF04BD) { *value = (void *)(b + i); *len = 52; return 1; }
+    return fail(1813);
+}

@@ -38,7 +38,7 @@ namespace InstallWorker.Tests
         {
             using (new ElevatedWorker())
             {
-                var replies = Worker.Send(Worker.HostExe, "65534", "{\"action\":\"hello\"}", "{\"action\":\"hello\"}");
+                var replies = Worker.SendAs("65534", Worker.HostExe, "{\"action\":\"hello\"}", "{\"action\":\"hello\"}");
                 Assert.Equal(new[] { "{\"ok\":false,\"code\":\"caller-untrusted\",\"error\":\"caller runs as S-1-22-1-65534, expected S-1-22-1-0\"}" }, replies);
             }
         }

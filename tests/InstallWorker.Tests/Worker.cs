@@ -21,8 +21,6 @@ namespace InstallWorker.Tests
         public static readonly string Exe = Path.Combine(Root, "src", "bin", Config, "net48", "InstallWorker.exe");
         public static readonly string HostExe = Path.Combine(Root, "stubs", "host", "bin", Config, "net48", "HostClient.exe");
 
-        static Worker() { WorkerConfig.Apply(); }   // the pipe name and publishers, as the worker decodes them
-
         static string FindRoot()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
@@ -55,11 +53,11 @@ namespace InstallWorker.Tests
 
         /// Sends the requests through the host client, optionally under another uid, and
         /// returns every line the worker answered.
-        public static string[] Send(string hostExe, params string[] requests) { return Send(hostExe, null, requests); }
+        public static string[] Send(string hostExe, params string[] requests) { return SendAs(null, hostExe, requests); }
 
-        public static string[] Send(string hostExe, string asUid, params string[] requests)
+        public static string[] SendAs(string asUid, string hostExe, params string[] requests)
         {
-            string args = "\"" + hostExe + "\" " + WorkerConfig.PipeName;
+            string args = "\"" + hostExe + "\" " + Signing.PipeName;
             using (var p = asUid == null ? Start("mono", args)
                 : Start("setpriv", "--reuid=" + asUid + " --regid=" + asUid + " --clear-groups mono " + args))
             {
@@ -72,6 +70,57 @@ namespace InstallWorker.Tests
         }
 
         public static bool IsRunning(int pid) { return Directory.Exists("/proc/" + pid); }
+
+        /// Runs a helper program to its end and fails the test when it fails.
+        public static void Exec(string file, string args)
+        {
+            using (var p = Start(file, args))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, file + " " + args + " failed: " + output);
+            }
+        }
+    }
+
+    /// A throwaway test CA (stubs/sign.sh) in a temporary folder, the environment that makes the
+    /// worker trust it, and programs compiled with mcs and signed there.
+    static class Signing
+    {
+        public static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "worker-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+        public static readonly Dictionary<string, string> Env = new Dictionary<string, string> { { "WINTRUST_CA_FILE", Path.Combine(Dir, "ca.crt") } };
+        // the pipe name and publishers, as the worker decodes them
+        public static string PipeName { get { return WorkerConfig.PipeName; } }
+        public static string Publisher { get { return CallerVerification.AllowedPublishers[0]; } }
+
+        static Signing()
+        {
+            WorkerConfig.Apply();
+            AppDomain.CurrentDomain.ProcessExit += delegate { Directory.Delete(Dir, true); };
+        }
+
+        /// Signs a copy of the program as cn; returns the copy's path.
+        public static string Sign(string cn, string program, string name)
+        {
+            string signed = Path.Combine(Dir, name);
+            Worker.Exec("bash", "\"" + Path.Combine(Worker.Root, "stubs", "sign.sh") + "\" \"" + Dir + "\" \"" + cn + "\" \"" + program + "\" \"" + signed + "\"");
+            return signed;
+        }
+
+        /// Compiles C# source files with mcs into a program in the test folder; returns its path.
+        public static string Compile(string name, params string[] sources)
+        {
+            string exe = Path.Combine(Dir, name);
+            Worker.Exec("mcs", "-r:System.Core -out:\"" + exe + "\" " + string.Join(" ", sources.Select(f => "\"" + f + "\"")));
+            return exe;
+        }
+
+        public static string Source(string name, string text)
+        {
+            string path = Path.Combine(Dir, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
     }
 
     /// A worker started with `--elevate` for a parent the test owns; disposing it ends the
