@@ -20,6 +20,7 @@ static class HostClient
         {
             pipe.Connect(10000);
             var utf8 = new UTF8Encoding(false);
+            Console.OutputEncoding = utf8;   // replies are printed as the worker wrote them
             var reader = new StreamReader(pipe, utf8);
             var writer = new StreamWriter(pipe, utf8) { AutoFlush = true, NewLine = "\n" };
             try

@@ -1,6 +1,7 @@
+extern alias worker;
 using System.IO;
 using Xunit;
-using zenveza.softwarecenter.install_worker;
+using worker::zenveza.softwarecenter.install_worker;
 
 namespace InstallWorker.Tests
 {

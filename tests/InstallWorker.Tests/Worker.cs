@@ -1,3 +1,4 @@
+extern alias worker;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -6,7 +7,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
-using zenveza.softwarecenter.install_worker;
+using worker::zenveza.softwarecenter.install_worker;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -35,6 +36,7 @@ namespace InstallWorker.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardInput = true,
+                StandardOutputEncoding = new System.Text.UTF8Encoding(false),
             };
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             return Process.Start(psi);
@@ -91,7 +93,7 @@ namespace InstallWorker.Tests
         public static readonly Dictionary<string, string> Env = new Dictionary<string, string> { { "WINTRUST_CA_FILE", Path.Combine(Dir, "ca.crt") } };
         // the pipe name and publishers, as the worker decodes them
         public static string PipeName { get { return WorkerConfig.PipeName; } }
-        public static string Publisher { get { return CallerVerification.AllowedPublishers[0]; } }
+        public static string Publisher { get { return worker::CallerVerification.AllowedPublishers[0]; } }
 
         static Signing()
         {
