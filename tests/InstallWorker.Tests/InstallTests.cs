@@ -36,7 +36,8 @@ static class Installer {
         {
             string source = Signing.Source("Installer.cs", InstallerSource);
             string attribute = Signing.Source(name + ".Marker.cs", "[assembly: System.Reflection.AssemblyDescription(\"" + marker + "\")]");
-            string built = Signing.Compile(name + ".unsigned.exe", source, attribute, (define == null ? "" : "-define:" + define));
+            string built = define == null ? Signing.Compile(name + ".unsigned.exe", source, attribute)
+                : Signing.Compile(name + ".unsigned.exe", source, attribute, "-define:" + define);
             return publisher == null ? built : Signing.Sign(publisher, built, name + ".exe");
         }
 
