@@ -638,7 +638,7 @@ typedef struct { CRYPT_PROVIDER_CERT cert; CERT_NAMES names; } TRUST_STATE;
 
 #define TRUST_E_NOSIGNATURE 0x800B0100
 #define TRUST_E_BAD_DIGEST 0x80096010
-#define CERT_E_UNTRUSTEDROOT 0x800B0109
+#define TRUST_E_SUBJECT_NOT_TRUSTED 0x800B0004
 #define TRUST_E_PROVIDER_UNKNOWN 0x800B0001
 
 /* Runs argv with its standard output and error read into out; returns its exit status. */
@@ -714,7 +714,7 @@ int WinVerifyTrust(HANDLE hwnd, const void *action, WINTRUST_DATA *data)
     int status = run_capture(argv, out, 65536), result = 0;
     if (strstr(out, "No signature found")) result = TRUST_E_NOSIGNATURE;
     else if (strstr(out, "MISMATCH")) result = TRUST_E_BAD_DIGEST;
-    else if (status != 0 || !strstr(out, "Signature verification: ok")) result = CERT_E_UNTRUSTEDROOT;
+    else if (status != 0 || !strstr(out, "Signature verification: ok")) result = TRUST_E_SUBJECT_NOT_TRUSTED;
     if (result == 0 && data->stateAction == 1) {   /* WTD_STATEACTION_VERIFY: keep the signer */
         TRUST_STATE *state = calloc(1, sizeof *state);
         signer_names(out, &state->names);

@@ -22,9 +22,10 @@ namespace InstallWorker.Tests
         }
 
         [Fact]
-        public void RejectsUnsignedForeignAndOutdatedCallersWithOneLine()
+        public void RejectsUnsignedUntrustedForeignAndOutdatedCallersWithOneLine()
         {
             string other = Signing.Sign("Other Corp", Worker.HostExe, "host-other.exe");
+            string forged = Signing.Sign(Signing.Publisher, Worker.HostExe, "host-forged.exe", Path.Combine(Signing.Dir, "untrusted-ca"));
             string version = Signing.Source("OldVersion.cs", "[assembly: System.Reflection.AssemblyFileVersion(\"1.39.4\")]");
             string old = Signing.Sign(Signing.Publisher,
                 Signing.Compile("host-old-unsigned.exe", Path.Combine(Worker.Root, "stubs", "host", "HostClient.cs"), version), "host-old.exe");
@@ -32,6 +33,8 @@ namespace InstallWorker.Tests
             {
                 Assert.Equal(new[] { "{\"ok\":false,\"code\":\"caller-untrusted\",\"error\":\"caller image is not validly signed (WinVerifyTrust returned 0x800b0100)\"}" },
                     Worker.Send(Worker.HostExe, Hello, Hello));
+                Assert.Equal(new[] { "{\"ok\":false,\"code\":\"caller-untrusted\",\"error\":\"caller image is not validly signed (WinVerifyTrust returned 0x800b0004)\"}" },
+                    Worker.Send(forged, Hello));
                 Assert.Equal(new[] { "{\"ok\":false,\"code\":\"caller-untrusted\",\"error\":\"caller signer \\\"Other Corp\\\" is not allow-listed\"}" },
                     Worker.Send(other, Hello, Hello));
                 Assert.Equal(new[] { "{\"ok\":false,\"code\":\"caller-outdated\",\"error\":\"caller version 1.39.4 is older than 1.39.5\"}" },

@@ -101,11 +101,12 @@ namespace InstallWorker.Tests
             AppDomain.CurrentDomain.ProcessExit += delegate { Directory.Delete(Dir, true); };
         }
 
-        /// Signs a copy of the program as cn; returns the copy's path.
-        public static string Sign(string cn, string program, string name)
+        /// Signs a copy of the program as cn, by the test CA or by the one in caDir; returns the
+        /// copy's path.
+        public static string Sign(string cn, string program, string name, string caDir = null)
         {
             string signed = Path.Combine(Dir, name);
-            Worker.Exec("bash", "\"" + Path.Combine(Worker.Root, "stubs", "sign.sh") + "\" \"" + Dir + "\" \"" + cn + "\" \"" + program + "\" \"" + signed + "\"");
+            Worker.Exec("bash", "\"" + Path.Combine(Worker.Root, "stubs", "sign.sh") + "\" \"" + (caDir ?? Dir) + "\" \"" + cn + "\" \"" + program + "\" \"" + signed + "\"");
             return signed;
         }
 
