@@ -117,26 +117,46 @@ static int pid_of(HANDLE h)
     return pid;
 }
 
+/* Whether file is the runtime running this process (/proc/self/exe). */
+static int is_this_runtime(const char *file)
+{
+    char self[PATH_MAX];
+    ssize_t n = readlink("/proc/self/exe", self, sizeof self - 1);
+    return n > 0 && (self[n] = 0, strcmp(file, self) == 0);
+}
+
+static int ends_in_exe(const char *arg)
+{
+    size_t len = strlen(arg);
+    return len >= 4 && strcmp(arg + len - 4, ".exe") == 0;
+}
+
+/* Reads the NUL-separated arguments of /proc/PID/cmdline; returns their length, or -1. */
+static ssize_t read_cmdline(const char *pid, char *cmd, size_t cap)
+{
+    char path[64];
+    snprintf(path, sizeof path, "/proc/%s/cmdline", pid);
+    int fd = open(path, O_RDONLY | O_CLOEXEC);
+    ssize_t n = fd < 0 ? -1 : read(fd, cmd, cap - 1);
+    if (fd >= 0) close(fd);
+    if (n > 0) cmd[n] = 0;
+    return n > 0 ? n : -1;
+}
+
 /* The program of a process: /proc/PID/exe, or, for a process of this same runtime, its first
  * argument that ends in ".exe", made absolute against its working directory. */
 static int program_of(int pid, char *out, size_t cap)
 {
-    char path[64], exe[PATH_MAX], self[PATH_MAX], cmd[8192], cwd[PATH_MAX];
+    char path[64], exe[PATH_MAX], cmd[8192], cwd[PATH_MAX];
     snprintf(path, sizeof path, "/proc/%d/exe", pid);
-    ssize_t n = readlink(path, exe, sizeof exe - 1), m = readlink("/proc/self/exe", self, sizeof self - 1);
-    if (n < 0 || m < 0) return -1;
-    exe[n] = 0; self[m] = 0;
-    if (strcmp(exe, self) != 0) { snprintf(out, cap, "%s", exe); return 0; }
-    snprintf(path, sizeof path, "/proc/%d/cmdline", pid);
-    int fd = open(path, O_RDONLY | O_CLOEXEC);
-    if (fd < 0) return -1;
-    n = read(fd, cmd, sizeof cmd - 1);
-    close(fd);
-    if (n <= 0) return -1;
-    cmd[n] = 0;
+    ssize_t n = readlink(path, exe, sizeof exe - 1), m;
+    if (n < 0) return -1;
+    exe[n] = 0;
+    if (!is_this_runtime(exe)) { snprintf(out, cap, "%s", exe); return 0; }
+    snprintf(path, sizeof path, "%d", pid);
+    if ((n = read_cmdline(path, cmd, sizeof cmd)) < 0) return -1;
     for (char *a = cmd; a < cmd + n; a += strlen(a) + 1) {
-        size_t len = strlen(a);
-        if (len < 4 || strcmp(a + len - 4, ".exe") != 0) continue;
+        if (!ends_in_exe(a)) continue;
         snprintf(path, sizeof path, "/proc/%d/cwd", pid);
         if (a[0] == '/' || (m = readlink(path, cwd, sizeof cwd - 1)) < 0) { snprintf(out, cap, "%s", a); return 0; }
         cwd[m] = 0;
@@ -218,6 +238,36 @@ BOOL QueryFullProcessImageNameW(HANDLE h, DWORD flags, WCHAR *name, DWORD *size)
     return 1;
 }
 
+/* ---- starting programs ---- */
+
+/* Starts argv with standard input from /dev/null, standard output and error on out (-1:
+ * /dev/null too), in dir when one is given, and no other descriptor of this process. Returns
+ * its pid once it has started, or -1 with errno set. */
+static pid_t spawn(char *const argv[], int out, const char *dir)
+{
+    int report[2], e = 0;
+    if (pipe2(report, O_CLOEXEC) < 0) return -1;
+    pid_t pid = fork();
+    if (pid == 0) {
+        int null = open("/dev/null", O_RDWR);
+        dup2(null, 0); dup2(out < 0 ? null : out, 1); dup2(out < 0 ? null : out, 2);
+        syscall(SYS_close_range, 3, ~0U, 4 /* CLOSE_RANGE_CLOEXEC */);
+        if (dir && chdir(dir) < 0) {}
+        execvp(argv[0], argv);
+        e = errno;
+        if (write(report[1], &e, sizeof e) < 0) {}
+        _exit(127);
+    }
+    if (pid < 0) e = errno;
+    close(report[1]);
+    ssize_t got = 0;
+    while (pid > 0 && (got = read(report[0], &e, sizeof e)) < 0 && errno == EINTR) {}
+    close(report[0]);
+    if (pid > 0 && got == sizeof e) waitpid(pid, NULL, 0);
+    if (pid < 0 || got == sizeof e) { errno = e; return -1; }
+    return pid;
+}
+
 /* ---- ShellExecuteEx: "runas" starts the program with no prompt ---- */
 
 typedef struct {
@@ -265,19 +315,15 @@ static int split_args(const char *s, char **argv, int max)
 
 BOOL ShellExecuteExW(SHELLEXECUTEINFOW *info)
 {
-    char *argv[256], self[PATH_MAX], cmd[8192];
+    char *argv[256], cmd[8192];
     int argc = 0;
     char *file = unix_path(info->lpFile);
-    ssize_t m = readlink("/proc/self/exe", self, sizeof self - 1);
-    if (m > 0 && (self[m] = 0, strcmp(file, self) == 0)) {
+    if (is_this_runtime(file)) {
         /* the runtime itself: start this process's own arguments up to its program */
-        int fd = open("/proc/self/cmdline", O_RDONLY | O_CLOEXEC);
-        ssize_t n = fd < 0 ? -1 : read(fd, cmd, sizeof cmd - 1);
-        if (fd >= 0) close(fd);
+        ssize_t n = read_cmdline("self", cmd, sizeof cmd);
         for (char *a = cmd; n > 0 && a < cmd + n && argc < 64; a += strlen(a) + 1) {
-            size_t len = strlen(a);
             argv[argc++] = a;
-            if (len >= 4 && strcmp(a + len - 4, ".exe") == 0) break;
+            if (ends_in_exe(a)) break;
         }
     }
     if (argc == 0) argv[argc++] = file;
@@ -288,27 +334,9 @@ BOOL ShellExecuteExW(SHELLEXECUTEINFOW *info)
     argv[argc] = NULL;
     char *dir = info->lpDirectory ? unix_path(info->lpDirectory) : NULL;
 
-    int report[2];
-    if (pipe2(report, O_CLOEXEC) < 0) return fail_errno();
-    pid_t pid = fork();
-    if (pid == 0) {
-        /* a new, hidden console: nothing of the caller's is inherited */
-        int null = open("/dev/null", O_RDWR);
-        dup2(null, 0); dup2(null, 1); dup2(null, 2);
-        if (syscall(SYS_close_range, 3, report[1] - 1, 0) < 0) {}
-        if (syscall(SYS_close_range, report[1] + 1, ~0U, 0) < 0) {}
-        if (dir && chdir(dir) < 0) {}
-        execvp(argv[0], argv);
-        int e = errno;
-        if (write(report[1], &e, sizeof e) < 0) {}
-        _exit(127);
-    }
-    close(report[1]);
-    int e = 0;
-    ssize_t got = pid < 0 ? -1 : read(report[0], &e, sizeof e);
-    close(report[0]);
+    /* a new, hidden console: nothing of the caller's is inherited */
+    pid_t pid = spawn(argv, -1, dir);
     if (pid < 0) return fail_errno();
-    if (got == sizeof e) { waitpid(pid, NULL, 0); errno = e; return fail_errno(); }
     info->hInstApp = (void *)42;   /* greater than 32: success */
     info->hProcess = NULL;
     if (info->fMask & SEE_MASK_NOCLOSEPROCESS) {
@@ -646,13 +674,7 @@ static int run_capture(char *const argv[], char *out, size_t cap)
 {
     int p[2];
     if (pipe2(p, O_CLOEXEC) < 0) return -1;
-    pid_t pid = fork();
-    if (pid == 0) {
-        int null = open("/dev/null", O_RDONLY);
-        dup2(null, 0); dup2(p[1], 1); dup2(p[1], 2);
-        execvp(argv[0], argv);
-        _exit(127);
-    }
+    pid_t pid = spawn(argv, p[1], NULL);
     close(p[1]);
     size_t n = 0;
     ssize_t r;
@@ -665,7 +687,7 @@ static int run_capture(char *const argv[], char *out, size_t cap)
     out[n] = 0;
     close(p[0]);
     int status = -1;
-    if (pid < 0) return -1;
+    if (pid < 0) return -1;   /* osslsigncode could not start */
     while (waitpid(pid, &status, 0) < 0 && errno == EINTR) {}
     return WIFEXITED(status) ? WEXITSTATUS(status) : -1;
 }
