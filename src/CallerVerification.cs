@@ -194,6 +194,9 @@ internal static class CallerVerification {
     /// is set. Returns null when they match, otherwise the reason.
     static string CheckClientToken(SafePipeHandle pipe)
     {
+        // The worker's own SID is read before impersonating: while impersonating, GetCurrent()
+        // gives the client's identity.
+        string expected = ExpectedUserSid ?? WindowsIdentity.GetCurrent().User.Value;
         if (!ImpersonateNamedPipeClient(pipe))
             return "ImpersonateNamedPipeClient failed with " + Marshal.GetLastWin32Error();
         IntPtr token = IntPtr.Zero;
@@ -205,7 +208,6 @@ internal static class CallerVerification {
                 return "OpenThreadToken failed with " + Marshal.GetLastWin32Error();
             string sid = TokenSidString(token);
             if (sid == null) return "could not read the caller's user SID";
-            string expected = ExpectedUserSid ?? WindowsIdentity.GetCurrent().User.Value;
             if (!string.Equals(sid, expected, StringComparison.OrdinalIgnoreCase))
                 return "caller runs as " + sid + ", expected " + expected;
             return null;
