@@ -37,11 +37,13 @@ internal static class PayloadStaging {
     const int ERROR_ALREADY_EXISTS = 183;
     const uint WTD_UI_NONE = 2;
     const uint WTD_REVOKE_NONE = 0;
+    const uint WTD_REVOKE_WHOLECHAIN = 1;
     const uint WTD_CHOICE_FILE = 1;
     const uint WTD_STATEACTION_VERIFY = 1;
     const uint WTD_STATEACTION_CLOSE = 2;
     const uint WTD_SAFER_FLAG = 0x100;
     const uint WTD_CACHE_ONLY_URL_RETRIEVAL = 0x1000;
+    const uint WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT = 0x80;
     const uint CERT_NAME_SIMPLE_DISPLAY_TYPE = 4;
     const uint CERT_NAME_RDN_TYPE = 2;
 
@@ -424,11 +426,11 @@ internal static class PayloadStaging {
         var trustData = new WINTRUST_DATA {
             cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)),
             dwUIChoice = WTD_UI_NONE,
-            fdwRevocationChecks = WTD_REVOKE_NONE,
+            fdwRevocationChecks = WTD_REVOKE_WHOLECHAIN,
             dwUnionChoice = WTD_CHOICE_FILE,
             pUnion = pFileInfo,
             dwStateAction = WTD_STATEACTION_VERIFY,
-            dwProvFlags = WTD_CACHE_ONLY_URL_RETRIEVAL };   // revocation=none
+            dwProvFlags = WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT };   // a revoked signer fails
         int result;
         try {
             // -1 is INVALID_HANDLE_VALUE, which means no UI window. Zero means the signature is

@@ -668,6 +668,7 @@ typedef struct { CRYPT_PROVIDER_CERT cert; CERT_NAMES names; } TRUST_STATE;
 #define TRUST_E_BAD_DIGEST 0x80096010
 #define TRUST_E_SUBJECT_NOT_TRUSTED 0x800B0004
 #define TRUST_E_PROVIDER_UNKNOWN 0x800B0001
+#define CERT_E_REVOKED 0x800B010C
 
 /* Runs argv with its standard output and error read into out; returns its exit status. */
 static int run_capture(char *const argv[], char *out, size_t cap)
@@ -723,7 +724,7 @@ int WinVerifyTrust(HANDLE hwnd, const void *action, WINTRUST_DATA *data)
     }
     if (data->unionChoice != 1 || !data->file) return TRUST_E_PROVIDER_UNKNOWN;   /* WTD_CHOICE_FILE only */
     char path[PATH_MAX], *out = malloc(65536);
-    const char *ca = getenv("WINTRUST_CA_FILE");
+    const char *ca = getenv("WINTRUST_CA_FILE"), *crl = getenv("WINTRUST_CRL_FILE");
     if (data->file->hFile && data->file->hFile != INVALID_HANDLE)
         snprintf(path, sizeof path, "/proc/%d/fd/%d", getpid(), FD(data->file->hFile));
     else {
@@ -732,10 +733,15 @@ int WinVerifyTrust(HANDLE hwnd, const void *action, WINTRUST_DATA *data)
         free(p);
     }
     char *argv[] = { "osslsigncode", "verify", "-CAfile",
-                     (char *)(ca && *ca ? ca : "/etc/ssl/certs/ca-certificates.crt"), "-in", path, NULL };
+                     (char *)(ca && *ca ? ca : "/etc/ssl/certs/ca-certificates.crt"), "-in", path, NULL, NULL, NULL };
+    /* WTD_REVOKE_NONE checks no revocation; otherwise the CRLs of WINTRUST_CRL_FILE count, as those
+     * in Windows' stores do, besides those that osslsigncode fetches from a CRL distribution point. */
+    if (data->revocationChecks == 0) argv[6] = "-ignore-crl";
+    else if (crl && *crl) { argv[6] = "-CRLfile"; argv[7] = (char *)crl; }
     int status = run_capture(argv, out, 65536), result = 0;
     if (strstr(out, "No signature found")) result = TRUST_E_NOSIGNATURE;
     else if (strstr(out, "MISMATCH")) result = TRUST_E_BAD_DIGEST;
+    else if (strstr(out, "certificate revoked")) result = CERT_E_REVOKED;
     else if (status != 0 || !strstr(out, "Signature verification: ok")) result = TRUST_E_SUBJECT_NOT_TRUSTED;
     if (result == 0 && data->stateAction == 1) {   /* WTD_STATEACTION_VERIFY: keep the signer */
         TRUST_STATE *state = calloc(1, sizeof *state);

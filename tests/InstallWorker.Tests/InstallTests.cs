@@ -106,6 +106,18 @@ static class Installer {
                 }, replies);
                 Assert.StartsWith("/S|", File.ReadAllText(Log));   // the NSIS flag
             }
+            // an installer whose signer's certificate the CA has since revoked; the host is signed
+            // with the signer's new certificate
+            string ca = Path.Combine(Signing.Dir, "revoking-ca");
+            string revoked = Signing.Sign(publisher, Installer("revoked", "Inno Setup", null), "revoked.exe", ca);
+            Signing.Revoke(publisher, ca);
+            string host = Signing.Sign(Signing.Publisher, Worker.HostExe, "host-revoking-ca.exe", ca);
+            var env = Env();
+            env["WINTRUST_CA_FILE"] = Path.Combine(ca, "ca.crt");
+            env["WINTRUST_CRL_FILE"] = Path.Combine(ca, "ca.crl");
+            using (new ElevatedWorker(env))
+                Assert.Equal("{\"ok\":false,\"code\":\"not-signed\",\"error\":\"WinVerifyTrust returned 0x800b010c\"}",
+                    Worker.Send(host, Request(revoked)).Last());
         }
 
         [Fact]

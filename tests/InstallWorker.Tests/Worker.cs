@@ -110,6 +110,13 @@ namespace InstallWorker.Tests
             return signed;
         }
 
+        /// Has the CA in caDir revoke cn's certificate (cn is signed with a new one next); its
+        /// revocation list is caDir/ca.crl.
+        public static void Revoke(string cn, string caDir)
+        {
+            Worker.Exec("bash", "\"" + Path.Combine(Worker.Root, "stubs", "sign.sh") + "\" \"" + caDir + "\" \"" + cn + "\" --revoke");
+        }
+
         /// Compiles C# source files with mcs into a program in the test folder; returns its path.
         public static string Compile(string name, params string[] sources)
         {
