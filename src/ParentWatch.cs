@@ -209,9 +209,10 @@ internal static class ParentWatch {
         }
 
         // This is a background thread, so a wait that never ends does not keep the worker alive.
-        // The thread alone uses h after this point.
+        // The thread alone uses h after this point, and closes it once the wait is over.
         var thread = new Thread(() => {
             WaitForSingleObject(h, INFINITE);
+            CloseHandle(h);
             onDeath();
         }) { IsBackground = true };
         thread.Start();
