@@ -256,14 +256,14 @@ internal static class CallerVerification {
 
     static CallerOutcome CheckPublisher(CallerOutcome outcome, SafeFileHandle image, string imagePath)
     {
-        string subject, thumbprint;
-        int hr = PayloadStaging.VerifyHandle(image, imagePath, out subject, out thumbprint);
+        string publisher, subject;
+        int hr = PayloadStaging.VerifyHandle(image, imagePath, out publisher, out subject);
         if (hr != 0)
             return Reject(outcome, "caller image is not validly signed (WinVerifyTrust returned 0x" + hr.ToString("x8") + ")");
-        // List.Contains compares ordinally and is case-sensitive, so a subject must match an entry
-        // exactly.
-        if (subject == null || !AllowedPublishers.Contains(subject))
-            return Reject(outcome, "caller signer \"" + (subject ?? "<unknown>") + "\" is not allow-listed");
+        // List.Contains compares ordinally and is case-sensitive, so a publisher must match an
+        // entry exactly.
+        if (publisher == null || !AllowedPublishers.Contains(publisher))
+            return Reject(outcome, "caller signer \"" + (publisher ?? "<unknown>") + "\" is not allow-listed");
 
         string version = ReadFileVersion(imagePath);
         if (version == null)
