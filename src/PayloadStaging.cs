@@ -196,9 +196,9 @@ internal static class PayloadStaging {
     }
 
     static string CreateSessionStaging() {
-        string pd = Environment.GetFolderPath(
+        string programData = Environment.GetFolderPath(
             Environment.SpecialFolder.CommonApplicationData);
-        string parent = Path.Combine(pd, "zenveZa Software Center", "staging");
+        string parent = Path.Combine(programData, "zenveZa Software Center", "staging");
         // The parent is created with inherited ACLs. Only the per-run child gets the protected
         // descriptor.
         Directory.CreateDirectory(parent);
@@ -533,7 +533,7 @@ internal static class PayloadStaging {
     // installer-kind detection is by marker strings inside the staged copy,
     // never by filename
     static string[] SilentArgsFor(string staged) {
-        string needle;
+        string text;
         using (var fs = File.OpenRead(staged)) {
             // Only the first 4 MiB are searched, so a marker beyond that leaves the installer
             // unrecognised.
@@ -541,12 +541,12 @@ internal static class PayloadStaging {
             int n = fs.Read(buf, 0, buf.Length);
             // Code page 28591 (Latin-1) maps each byte to one character, so ASCII markers are
             // found at any byte offset.
-            needle = Encoding.GetEncoding(28591).GetString(buf, 0, n);
+            text = Encoding.GetEncoding(28591).GetString(buf, 0, n);
         }
         // The Inno check runs first, so a file containing both markers is treated as Inno.
-        if (needle.Contains("Inno Setup"))
+        if (text.Contains("Inno Setup"))
             return new[] { "/VERYSILENT", "/SUPPRESSMSGBOXES", "/NORESTART" };
-        if (needle.Contains("Nullsoft.NSIS.exehead"))
+        if (text.Contains("Nullsoft.NSIS.exehead"))
             return new[] { "/S" };
         return null;
     }
