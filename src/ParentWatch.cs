@@ -16,7 +16,7 @@ internal static class ParentWatch {
     /// This equals ERROR_CANCELLED (1223), so a declined prompt shows up as the Win32 code for
     /// cancellation.
     /// </summary>
-    public const int ExitDeclined = 1223;   // UAC cancelled
+    public const int ExitDeclined = ERROR_CANCELLED;   // UAC cancelled
     public const int ExitBadArgs = 2;
     public const int ExitNoParent = 3;      // parent could not be opened
     public const int ExitParentMismatch = 4; // argv/live-process identity mismatch
