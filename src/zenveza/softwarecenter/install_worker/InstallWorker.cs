@@ -49,7 +49,7 @@ namespace zenveza.softwarecenter.install_worker
             _identifier = WorkerConfig.Identifier;
             _pipeName = WorkerConfig.PipeName;
 
-            if (!CheckArgumentPolicy(args)) return 2;   // a prod build must not have its identity or rules overridden at runtime
+            if (!CheckArgumentPolicy(args)) return ParentWatch.ExitBadArgs;   // a prod build must not have its identity or rules overridden at runtime
 
             for (int i = 0; i < args.Length; i++)
             {
@@ -72,7 +72,7 @@ namespace zenveza.softwarecenter.install_worker
 
             // Refuse to run unparented: an orphaned install worker has no legitimate caller.
             if (_parentPid <= 0 || _parentStart == 0 || CallerVerification.ExpectedUserSid == null)
-                return 2;
+                return ParentWatch.ExitBadArgs;
             int attachError;
             if (!ParentWatch.Attach(_parentPid, _parentStart, OnParentExit, out attachError))
                 return attachError;
